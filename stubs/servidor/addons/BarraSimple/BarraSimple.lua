@@ -1,0 +1,2 @@
+-- BarraSimple (addon de prueba)
+print("BarraSimple cargado")

@@ -1,0 +1,2 @@
+-- DalveZaMapas (addon de prueba)
+print("DalveZaMapas cargado")

@@ -1,0 +1,2 @@
+-- DalveZaMapas_Datos (addon de prueba)
+print("DalveZaMapas_Datos cargado")
