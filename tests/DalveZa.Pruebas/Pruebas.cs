@@ -16,6 +16,7 @@ namespace DalveZa {
     // en un proceso hijo, con una copia del runtime de Mono: aquí moverían el del sistema.
     public class Pruebas {
 
+        private static readonly string Raiz = Path.Combine(Path.GetTempPath(), "dalveza-" + Guid.NewGuid().ToString("N"));
         private static readonly string Xdg = Temporal();
         private static readonly string Datos = BuscarDatos(AppDomain.CurrentDomain.BaseDirectory);
         private static readonly string Url;
@@ -24,6 +25,7 @@ namespace DalveZa {
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Xdg);
             Arrancar(Datos, out Url);
             Environment.SetEnvironmentVariable("DALVEZA_SERVIDOR", Url);
+            AppDomain.CurrentDomain.DomainUnload += (s, e) => Directory.Delete(Raiz, true);
         }
 
         [Fact]
@@ -230,7 +232,7 @@ namespace DalveZa {
         }
 
         private static string Temporal() {
-            string t = Path.Combine(Path.GetTempPath(), "dalveza-" + Guid.NewGuid().ToString("N"));
+            string t = Path.Combine(Raiz, Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(t);
             return t;
         }
