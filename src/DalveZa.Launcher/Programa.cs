@@ -60,12 +60,12 @@ namespace DalveZa {
             bool nueva = m.launcher != null && m.launcher.build > BUILD;
             if (Autoinstalador.HayQueInstalar()) {
                 Console.WriteLine("Instalando el launcher en " + Autoinstalador.CarpetaDestino);
-                await Autoinstalador.Instalar(nueva ? m.launcher.url : null, Progreso);
+                await Autoinstalador.Instalar(nueva ? m.launcher.url : null, nueva ? m.launcher.sha256 : null, Progreso);
                 return 0;
             }
             if (nueva) {
                 Console.WriteLine("Actualizando el launcher a la build " + m.launcher.build);
-                await Autoactualizador.DescargarYPrepararReemplazo(m.launcher.url, Progreso);
+                await Autoactualizador.DescargarYPrepararReemplazo(m.launcher.url, m.launcher.sha256, Progreso);
                 return 0;
             }
 

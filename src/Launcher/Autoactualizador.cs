@@ -25,7 +25,7 @@ namespace DalveZa
         }
 
         // descarga el launcher nuevo, lo deja en su sitio y lo lanza sustituyendo al actual
-        public static async Task DescargarYPrepararReemplazo(string url, Action<long, long> progreso)
+        public static async Task DescargarYPrepararReemplazo(string url, string sha256, Action<long, long> progreso)
         {
             string exeActual = Process.GetCurrentProcess().MainModule.FileName;
             string carpeta = Path.GetDirectoryName(exeActual);
@@ -50,9 +50,9 @@ namespace DalveZa
                 }
             }
 
-            // Si el servidor devolvió una página de error en vez del programa,
-            // el archivo no es un ejecutable: no se intercambia.
-            if (!PareceEjecutable(descarga))
+            // Si el servidor devolvió una página de error en vez del programa, o un archivo
+            // que no es el del manifiesto (SHA-256), no se intercambia.
+            if (!PareceEjecutable(descarga) || !Descargador.Huella(descarga).Equals(sha256, StringComparison.OrdinalIgnoreCase))
             {
                 try { File.Delete(descarga); } catch { }
                 throw new Exception("La descarga no parece un programa válido. Inténtalo de nuevo en un momento.");

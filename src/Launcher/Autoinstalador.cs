@@ -35,8 +35,8 @@ namespace DalveZa
 
         // Copia el launcher a la ruta fija, crea el acceso del escritorio y se relanza.
         // Si se le pasa urlVersionNueva, la copia se hace DESDE esa descarga en vez de
-        // desde el exe actual, así solo se descarga una vez.
-        public static async Task Instalar(string urlVersionNueva = null, Action<long, long> progreso = null)
+        // desde el exe actual, así solo se descarga una vez; solo si su SHA-256 es sha256.
+        public static async Task Instalar(string urlVersionNueva = null, string sha256 = null, Action<long, long> progreso = null)
         {
             Directory.CreateDirectory(CarpetaDestino);
             string destino = Path.Combine(CarpetaDestino, "DalveZa.exe");
@@ -60,6 +60,11 @@ namespace DalveZa
                         hecho += leidos;
                         if (progreso != null) progreso(hecho, total);
                     }
+                }
+                if (!Descargador.Huella(temporal).Equals(sha256, StringComparison.OrdinalIgnoreCase))
+                {
+                    try { File.Delete(temporal); } catch { }
+                    throw new Exception("La descarga no parece un programa válido. Inténtalo de nuevo en un momento.");
                 }
                 if (File.Exists(destino)) File.Delete(destino);
                 File.Move(temporal, destino);

@@ -58,6 +58,7 @@ namespace DalveZa
     {
         public int build { get; set; }
         public string url { get; set; }
+        public string sha256 { get; set; }
     }
 
     public class ArchivoManifiesto

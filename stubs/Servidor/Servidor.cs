@@ -90,6 +90,9 @@ namespace DalveZa {
             cliente["torrent"] = baseUrl + cliente["torrent"];
             cliente["directo"] = baseUrl + cliente["directo"];
             var launcher = (Dictionary<string, object>)m["launcher"];
+            if (!launcher.ContainsKey("sha256")) {                // si los datos no lo fijan, el del archivo
+                launcher["sha256"] = Huella(File.ReadAllBytes(Path.Combine(_datos, (string)launcher["url"])));
+            }
             launcher["url"] = baseUrl + launcher["url"];
             return Escribir(m);
         }
@@ -99,14 +102,18 @@ namespace DalveZa {
             long suma = 0;
             foreach (Dictionary<string, object> a in archivos) {
                 byte[] datos = File.ReadAllBytes(Path.Combine(_datos, "archivos", (string)a["ruta"]));
-                using (var sha = SHA256.Create()) {
-                    a["sha256"] = BitConverter.ToString(sha.ComputeHash(datos)).Replace("-", "").ToLowerInvariant();
-                }
+                a["sha256"] = Huella(datos);
                 a["tamano"] = datos.LongLength;
                 a["url"] = baseUrl + "archivos/" + a["ruta"];
                 suma += datos.LongLength;
             }
             return suma;
+        }
+
+        private static string Huella(byte[] datos) {
+            using (var sha = SHA256.Create()) {
+                return BitConverter.ToString(sha.ComputeHash(datos)).Replace("-", "").ToLowerInvariant();
+            }
         }
 
         // addons.json de los datos; cada módulo (o el addon del formato antiguo) es addons/<id>.zip

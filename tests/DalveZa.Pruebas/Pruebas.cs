@@ -156,16 +156,21 @@ namespace DalveZa {
         }
 
         [Fact]
-        public void AutoactualizacionRechazaUnaPaginaEnVezDeUnPrograma() {
-            string carpeta = Actualizar("pagina.html");
-            Assert.False(File.Exists(Path.Combine(carpeta, "DalveZa.viejo.exe")));
-            Assert.Equal(new FileInfo(Process.GetCurrentProcess().MainModule.FileName).Length,
-                         new FileInfo(Path.Combine(carpeta, "DalveZa.exe")).Length);
+        public void AutoactualizacionRechazaUnaPaginaOUnProgramaQueNoEsElDelManifiesto() {
+            foreach (string carpeta in new[] { Actualizar("pagina.html"),
+                                               Actualizar("launcher/DalveZa.exe", new string('0', 64)) }) {
+                Assert.False(File.Exists(Path.Combine(carpeta, "DalveZa.viejo.exe")));
+                Assert.Equal(new FileInfo(Process.GetCurrentProcess().MainModule.FileName).Length,
+                             new FileInfo(Path.Combine(carpeta, "DalveZa.exe")).Length);
+            }
+            // al instalarse desde fuera tampoco queda en su sitio un programa con otro SHA-256
+            Assert.False(File.Exists(Path.Combine(Actualizar("launcher/DalveZa.exe", new string('0', 64), false),
+                                                  "DalveZa.exe")));
         }
 
-        // Arranca el launcher desde su carpeta fija con un manifiesto de build mayor que la suya
-        // cuyo launcher nuevo está en «url»; devuelve esa carpeta.
-        private static string Actualizar(string url) {
+        // Arranca el launcher desde su carpeta fija (o desde fuera) con un manifiesto de build mayor
+        // que la suya cuyo launcher nuevo está en «url» (con ese sha256, si se da); devuelve esa carpeta.
+        private static string Actualizar(string url, string sha256 = null, bool instalado = true) {
             string datos = Temporal(), xdg = Temporal();
             foreach (string f in Directory.GetFiles(Datos, "*", SearchOption.AllDirectories)) {
                 string copia = datos + f.Substring(Datos.Length);
@@ -177,12 +182,13 @@ namespace DalveZa {
             string manifiesto = Path.Combine(datos, "manifiesto.json");
             File.WriteAllText(manifiesto, File.ReadAllText(manifiesto)
                 .Replace("\"build\": " + Programa.BUILD, "\"build\": " + (Programa.BUILD + 1))
-                .Replace("launcher/DalveZa.exe", url));
-            string urlServidor, salida;
+                .Replace("\"launcher/DalveZa.exe\"", "\"" + url + "\"" + (sha256 == null ? "" : ", \"sha256\": \"" + sha256 + "\"")));
+            string mono = instalado ? EnCarpetaFija(xdg) : Path.Combine(Temporal(), "mono"), urlServidor, salida;
+            if (!instalado) { File.Copy(Process.GetCurrentProcess().MainModule.FileName, mono); }
             using (Arrancar(datos, out urlServidor)) {
-                Lanzar(EnCarpetaFija(xdg), xdg, urlServidor, out salida);
+                Lanzar(mono, xdg, urlServidor, out salida);
             }
-            Assert.Contains("Actualizando el launcher", salida);
+            Assert.Contains(instalado ? "Actualizando el launcher" : "Instalando el launcher", salida);
             return Path.Combine(xdg, "DalveZa");
         }
 
