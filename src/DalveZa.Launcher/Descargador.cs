@@ -93,7 +93,7 @@ namespace DalveZa {
                 File.Move(parcial, destino);
                 MemoriaVerificados.Apuntar(destino, a.tamano, a.sha256);
             } catch (IOException) {
-                throw new Exception($"No se pudo reemplazar «{IOPathNombre(a.ruta)}» porque el juego " +
+                throw new Exception($"No se pudo reemplazar «{Path.GetFileName(a.ruta)}» porque el juego " +
                                      "lo tiene abierto. Cierra World of Warcraft por completo y pulsa " +
                                      "REINTENTAR. No se pierde nada de lo descargado.");
             } catch (UnauthorizedAccessException) {
@@ -101,12 +101,6 @@ namespace DalveZa {
                                      "of Warcraft y, si sigue fallando, abre el launcher como " +
                                      "administrador.");
             }
-        }
-
-        private static string IOPathNombre(string ruta) {
-            string n = ruta.Replace('/', '\\');
-            int i = n.LastIndexOf('\\');
-            return i < 0 ? n : n.Substring(i + 1);
         }
     }
 }
