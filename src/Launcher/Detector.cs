@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -75,9 +76,9 @@ namespace DalveZa
         }
 
         // Idiomas de texto instalados: subcarpetas de Data con nombre tipo locale (enUS, esES…)
-        public static System.Collections.Generic.List<string> IdiomasInstalados(string carpeta)
+        public static List<string> IdiomasInstalados(string carpeta)
         {
-            var lista = new System.Collections.Generic.List<string>();
+            var lista = new List<string>();
             string data = Path.Combine(carpeta, "Data");
             if (!Directory.Exists(data)) return lista;
             foreach (var d in Directory.GetDirectories(data))

@@ -30,7 +30,7 @@ namespace DalveZa
             get
             {
                 return Path.Combine(
-                    System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData),
+                    Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
                     "DalveZa", "verificados.txt");
             }
         }
